@@ -193,7 +193,7 @@ namespace PhaserCommandLine
                         }
                     } while (!fluentCommandLineParser.Object.Exit && !bexitAfter);
                     // release the device
-                    fluentCommandLineParser.Object.CANdevice.Release();
+                    fluentCommandLineParser.Object.CANdevice?.Release();
                     fluentCommandLineParser.Object.CANdevice = null;
                 }
                 catch (Exception e)
