@@ -25,7 +25,7 @@ namespace UsbCanDeviceLibrary
 
         protected abstract List<string> Paths { get; }
 
-        private static EndPoint Bus => new IPEndPoint(IPAddress.Loopback, int.Parse(Environment.GetEnvironmentVariable("CANBUS_PORT") ?? "47100"));
+        private static readonly EndPoint Bus = new IPEndPoint(IPAddress.Loopback, int.Parse(Environment.GetEnvironmentVariable("CANBUS_PORT") ?? "47100"));
 
         public string Open(string path)
         {
