@@ -27,11 +27,11 @@ namespace PhaserCommandLine
             get
             {
                 uint deviceMask = 0x07FF;
-                // TryParse writes zero to its out argument when parsing fails, so the 0x07FF set
-                // just above is overwritten and a bad or empty mask string yields 0, not 0x7FF.
+                // A bad or empty mask string keeps the 0x07FF set just above.
                 // Stripping "0x" lets "0x7FF" and "7FF" parse alike. A null string throws here
                 // before TryParse runs.
-                uint.TryParse(CANDeviceMaskString.Replace("0x", ""), System.Globalization.NumberStyles.HexNumber, CultureInfo.InvariantCulture, out deviceMask);
+                if (uint.TryParse(CANDeviceMaskString.Replace("0x", ""), System.Globalization.NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint parsedMask))
+                    deviceMask = parsedMask;
                 return deviceMask;
             }
         }
@@ -41,7 +41,7 @@ namespace PhaserCommandLine
             get
             {
                 uint deviceTx = 0x0000;
-                // As with the mask, a string that is not hex yields 0. Example: "0x7E4" becomes
+                // Unlike the mask, a string that is not hex yields 0. Example: "0x7E4" becomes
                 // 2020.
                 uint.TryParse(CANDeviceTxAddressString.Replace("0x", ""), System.Globalization.NumberStyles.HexNumber, CultureInfo.InvariantCulture, out deviceTx);
                 return deviceTx;
@@ -785,7 +785,7 @@ namespace PhaserCommandLine
             {
                 // Convert the "0x44 0xWW 0xXX 0xYY 0xZZ" string to bytes.
                 string[] splitData = this.Data.Split(' ');
-                byte[] dataBytes = new byte[4];
+                byte[] dataBytes = new byte[splitData.Length];
                 int i = 0;
                 foreach (var dataS in splitData)
                 {

@@ -77,12 +77,12 @@ namespace PhaserCommandLine
         {
             // get all the parameters and split to array
             string input = commandString.Substring(0, commandString.Contains(";") ? commandString.IndexOf(';') : commandString.Length);
-            bool isDone = false;
+            bool isDone = input == "";
             List<string> returnArgs = new List<string>();
             while (!isDone)
             {
                 // cycle through the list until we have no more commands
-                string test = input.Substring(0, input.Substring(1).IndexOf("-") > 0 ? input.Substring(1).IndexOf("-") : input.Length);
+                string test = input.Substring(0, input.IndexOf(" -") > 0 ? input.IndexOf(" -") : input.Length);
                 input = input.Remove(0, test.Length);
                 if (input == "")
                 {
@@ -177,7 +177,7 @@ namespace PhaserCommandLine
                             // prompt for another command
                             System.Console.WriteLine("");
                             System.Console.WriteLine("Enter Additional Commands or '--exit' to exit application.");
-                            String tempString = System.Console.ReadLine();
+                            String tempString = System.Console.ReadLine() ?? "--exit";
                             args = ParseArguments(args, tempString);
                             // save the open device object
                             IPCPDevice tempDevice = fluentCommandLineParser.Object.CANdevice;

@@ -113,7 +113,7 @@ namespace PhaserCommandLine.Tests
         [Fact]
         public void PromptRunsEachLineOnTheOpenedDevice()
         {
-            var output = RunWith(null, "-i\n--exit\n", "-i");
+            var output = RunWith(null, "\n-i\n--exit\n", "-i");
             Assert.Contains("Enter Additional Commands or '--exit' to exit application.", output);
             Assert.Equal(3, output.Split("Device Information:").Length);
         }
@@ -124,6 +124,8 @@ namespace PhaserCommandLine.Tests
             var output = Run("--", "-s 5;-i");
             Assert.Contains("Serial Number: 5", output);
             Assert.DoesNotContain("Enter Additional Commands", output);
+            Run("--", "-c -n " + HexFile("my-fw.hex", new byte[] { 1 }) + " -o " + File("my-out.hex"));
+            Assert.True(System.IO.File.Exists(File("my-out.hex")));
         }
 
         [Fact]
@@ -164,6 +166,8 @@ namespace PhaserCommandLine.Tests
         {
             Run("-!", "-%", "RAM", "-#", "16", "-q", "0x01 0x02 0x03 0x04", "--exit");
             Assert.Equal("0x01 0x02 0x03 0x04", Upload("RAM", 16, 4));
+            Run("-!", "-%", "RAM", "-#", "20", "-q", "0x44 0x05 0x06 0x07 0x08", "--exit");
+            Assert.Equal("0x04 0x44 0x05 0x06 0x07 0x08", Upload("RAM", 19, 6));
             Assert.Contains("out of range", Upload("RAM", 300, 1));
         }
 
