@@ -82,36 +82,33 @@ namespace PhaserCommandLine
             while (!isDone)
             {
                 // cycle through the list until we have no more commands
-                string test = input.Substring(0, input.IndexOf(" -") > 0 ? input.IndexOf(" -") : input.Length);
-                input = input.Remove(0, test.Length);
+                string option = input.Substring(0, input.IndexOf(" -") > 0 ? input.IndexOf(" -") : input.Length);
+                input = input.Remove(0, option.Length);
                 if (input == "")
                 {
                     isDone = true;
                 }
                 input = input.StartsWith(" ") ? input.Remove(0, 1) : input;
-                if (test.StartsWith("-") && test.Contains(" "))
+                if (option.StartsWith("-") && option.Contains(" "))
                 {
                     // this is the case where a single string was passed as the parameter
                     // it was missed by the fluent parser, rework it so the length is
                     // ax accepted
-                    string first = test.Substring(0, test.IndexOf(" "));
-                    test = test.Remove(0, test.IndexOf(" "));
+                    string first = option.Substring(0, option.IndexOf(" "));
+                    option = option.Remove(0, option.IndexOf(" "));
                     returnArgs.Add(first);
-                    test = test.StartsWith(" ") ? test.Remove(0, 1) : test;
-                    returnArgs.Add(test);
+                    option = option.StartsWith(" ") ? option.Remove(0, 1) : option;
+                    returnArgs.Add(option);
                 }
-                else returnArgs.Add(test);
+                else returnArgs.Add(option);
 
             }
-            args = returnArgs.ToArray();
-
-            return args;
+            return returnArgs.ToArray();
         }
         static void Main(string[] args)
         {
             var fluentCommandLineParser = pSetup();
             var result = fluentCommandLineParser.Parse(args);
-            String[] updatedArgs = new String[0];
             bool bexitAfter = false;
             if (result.HasErrors)
             {
