@@ -260,8 +260,7 @@ namespace PhaserCommandLine
                     {
                         if (BluetoothList) { }
                         else if (!string.IsNullOrEmpty(BluetoothName)) {
-                            CANInterfaces.ICANDevice bluetoothDevice = null;
-							bluetoothDevice = new WinCANBluetooth();
+                            CANInterfaces.ICANDevice bluetoothDevice = new WinCANBluetooth();
 							result = new PCPDevice();
 							result.Mask = this.CANDeviceMask;
 							result.TxAddress = this.CANDeviceTxAddress;
@@ -309,8 +308,7 @@ namespace PhaserCommandLine
 
                             if (deviceList != null && deviceList.Count > 0)
                             {
-                                ICANDevice usbDevice = null;
-                                usbDevice = new UsbCanDevice();
+                                ICANDevice usbDevice = new UsbCanDevice();
 
                                 result = new PCPDevice();
                                 result.Mask = this.CANDeviceMask;
@@ -341,8 +339,7 @@ namespace PhaserCommandLine
 
                                 if (deviceList != null && deviceList.Count > 0)
                                 {
-                                    ICANDevice usbDevice = null;
-                                    usbDevice = new UsbCanPTDevice();
+                                    ICANDevice usbDevice = new UsbCanPTDevice();
 
                                     result = new PCPDevice();
                                     result.Mask = this.CANDeviceMask;
@@ -521,7 +518,7 @@ namespace PhaserCommandLine
 			device.Release();
 			return true;
 		}
-		public bool DoConnecctBTDevice()
+		public bool DoConnectBTDevice()
 		{
 			var device = new WindBluetoothDeviceLibrary.WinCANBluetooth();
 			device.BTPrefix = this.BTPrefix;
